@@ -22,7 +22,7 @@ public class Program
         string mode = builder.Configuration["LAB_MODE"] ?? throw new InvalidOperationException("LAB_MODE required"); var trusted = System.Net.IPAddress.Parse(builder.Configuration["TRUSTED_PROXY"] ?? throw new InvalidOperationException("TRUSTED_PROXY required"));
         // Only one forwarded hop is applied, and only from a listed proxy; "wrong-trust" lists a
         // different address in place of TRUSTED_PROXY.
-        builder.Services.Configure<ForwardedHeadersOptions>(o => { o.ForwardedHeaders = ForwardedHeaders.XForwardedFor | ForwardedHeaders.XForwardedProto; o.ForwardLimit = 1; o.KnownProxies.Add(mode == "wrong-trust" ? System.Net.IPAddress.Parse("192.0.2.123") : trusted); });
+        builder.Services.Configure<ForwardedHeadersOptions>(o => { o.ForwardedHeaders = ForwardedHeaders.XForwardedFor | ForwardedHeaders.XForwardedProto; o.ForwardLimit = 1; o.KnownIPNetworks.Clear(); o.KnownProxies.Clear(); o.KnownProxies.Add(mode == "wrong-trust" ? System.Net.IPAddress.Parse("192.0.2.123") : trusted); });
         // A missing or non-numeric PUBLIC_PORT makes int.Parse throw when these options are first
         // built.
         builder.Services.AddHttpsRedirection(o => o.HttpsPort = int.Parse(builder.Configuration["PUBLIC_PORT"]!));
